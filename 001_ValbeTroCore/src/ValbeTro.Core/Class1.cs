@@ -1,0 +1,5 @@
+namespace ValbeTro.Core;
+
+public class Class1
+{
+}
