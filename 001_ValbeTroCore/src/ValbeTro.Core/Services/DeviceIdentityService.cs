@@ -57,8 +57,8 @@ public class DeviceIdentityService : Interfaces.IDeviceIdentityService
             {
                 _cachedIdentity = loadedIdentity;
                 LastLoadStatus = usedLocalMachine
-                    ? DeviceIdentityLoadStatus.LocalMachineScopeLoaded
-                    : DeviceIdentityLoadStatus.Loaded;
+                    ? DeviceIdentityLoadStatus.Migrated
+                    : DeviceIdentityLoadStatus.Ok;
 
                 // Loaded via the fallback scope: re-save with the primary scope (best-effort).
                 if (usedLocalMachine)
