@@ -5,7 +5,8 @@ public enum ActivationLoadStatus
     Ok,
     NotActivated,
     Migrated,
-    DpapiFailure
+    DpapiFailure,
+    Corrupted
 }
 
 /// <summary>

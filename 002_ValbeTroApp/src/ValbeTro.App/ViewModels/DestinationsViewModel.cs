@@ -17,7 +17,7 @@ public class DestinationDisplayModel
     public string Url { get; set; } = "";
     public string GroupName { get; set; } = "";
     public string InstrumentFilter { get; set; } = "All";
-    public Models.DestinationHealthState Health { get; set; }
+    public DestinationHealthState Health { get; set; }
 }
 
 /// <summary>
@@ -116,7 +116,7 @@ public partial class DestinationsViewModel : ObservableObject
         _editingId = null;
         EditName = "";
         EditPort = "5000";
-        EditType = DestinationType.Generic;
+        EditType = DestinationType.Raw;
         EditEnabled = true;
         EditInstrumentFilter = InstrumentList.Supported[0];
         IsEditing = true;

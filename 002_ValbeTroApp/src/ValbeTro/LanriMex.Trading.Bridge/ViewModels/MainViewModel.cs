@@ -50,7 +50,7 @@ public partial class DestinationItemViewModel : ObservableObject
 
     public string TypeDisplay => Type switch
     {
-        DestinationType.Mt5        => "MT5",
+        DestinationType.MT5        => "MT5",
         DestinationType.MetaTrader => "MetaTrader",
         _                          => "Raw"
     };

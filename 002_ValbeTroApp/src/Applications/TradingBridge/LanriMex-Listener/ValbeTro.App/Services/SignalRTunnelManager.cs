@@ -1,8 +1,7 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
 using ValbeTro.Core.Interfaces;
-using ValbeTro.Core.Logging;
-using ValbeTro.Core.Utilities;
+using ValbeTro.Core.Models;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -261,7 +260,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
                 UpdateStatus(TunnelStatus.Connected);
             });
 
-            conn.On<WebhookMessage>("ReceiveWebhook", async (webhook) =>
+            conn.On<WebhookPayload>("ReceiveWebhook", async (webhook) =>
             {
                 _connectionLogger.LogWebhookReceived(webhook.EventId, webhook.Type);
                 await HandleIncomingWebhook(webhook);
@@ -290,7 +289,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
         }
         catch (Exception ex)
         {
-            UpdateStatus(TunnelStatus.Failed);
+            UpdateStatus(TunnelStatus.Error);
             _connectionLogger.Log($"CONNECTION: StartCoreAsync failed - {ex.Message}");
             ScheduleDeadEndRetry();
         }
@@ -562,7 +561,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
         }
     }
 
-    private async Task HandleIncomingWebhook(WebhookMessage webhook)
+    private async Task HandleIncomingWebhook(WebhookPayload webhook)
     {
         var startTime = System.Diagnostics.Stopwatch.StartNew();
 
@@ -814,7 +813,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
         get { lock (_deduplicationLock) return _eventIdSet.Count; }
     }
 
-    private string CreateContentPreview(WebhookMessage webhook)
+    private string CreateContentPreview(WebhookPayload webhook)
     {
         try
         {
@@ -827,7 +826,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
         }
     }
 
-    private async Task<ForwardingResult> ForwardWebhookToDestinationAsync(Core.Models.WebhookDestination destination, WebhookMessage webhook)
+    private async Task<ForwardingResult> ForwardWebhookToDestinationAsync(Core.Models.WebhookDestination destination, WebhookPayload webhook)
     {
         try
         {
@@ -858,7 +857,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
 
     private string GenerateDeviceToken() => _deviceId;
 
-    private async Task LogWebhookAsync(WebhookMessage webhook, WebhookEventLogEntry logEntry, long processingTimeMs)
+    private async Task LogWebhookAsync(WebhookPayload webhook, WebhookEventLogEntry logEntry, long processingTimeMs)
     {
         try
         {
@@ -933,7 +932,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
         if (_status == TunnelStatus.Connected)
         {
             // Connected state always resets the silence timer.
-            newHealth = ConnectionHealthState.Connected;
+            newHealth = ConnectionHealthState.Healthy;
             _disconnectedSince = null;
         }
         else
@@ -943,11 +942,11 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
 
             var silence = DateTime.UtcNow - _disconnectedSince.Value;
             if (silence.TotalMinutes < 2)
-                newHealth = ConnectionHealthState.Disconnected;
+                newHealth = ConnectionHealthState.Recovering;
             else if (silence.TotalMinutes < 10)
-                newHealth = ConnectionHealthState.DegradedWaiting;
+                newHealth = ConnectionHealthState.Degraded;
             else
-                newHealth = ConnectionHealthState.ExtendedOutage;
+                newHealth = ConnectionHealthState.Critical;
         }
 
         if (_healthState != newHealth)

@@ -1,0 +1,6 @@
+namespace ValbeTro.App.Models;
+
+public class DiagnosticStep
+{
+    public bool Passed { get; set; }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace ValbeTro.App.Views;
+
+public partial class SettingsView : Window
+{
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+}
