@@ -90,3 +90,35 @@ public static class Wait
     public static Task UntilAsync(Func<bool> condition, int timeoutMs = 15000) =>
         UntilAsync(() => Task.FromResult(condition()), timeoutMs);
 }
+
+/// <summary>The relay stand-in, started in the test run on a free port of 127.0.0.1.</summary>
+public sealed class RelayFixture : IAsyncLifetime
+{
+    private Microsoft.AspNetCore.Builder.WebApplication? _app;
+
+    public string Url { get; private set; } = string.Empty;
+    public IServiceProvider Services => _app!.Services;
+    public ValbeTro.Stubs.Relay.RelayState State =>
+        (ValbeTro.Stubs.Relay.RelayState)Services.GetService(typeof(ValbeTro.Stubs.Relay.RelayState))!;
+
+    public async Task InitializeAsync()
+    {
+        Url = $"http://127.0.0.1:{BotListener.FreePort()}";
+        _app = ValbeTro.Stubs.Relay.RelayServer.Build(new[] { "--urls", Url });
+        await _app.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_app != null)
+            await _app.DisposeAsync();
+    }
+
+    /// <summary>Posts a signal to a device's public webhook URL, as TradingView does.</summary>
+    public async Task<HttpResponseMessage> PostSignalAsync(string publicWebhookUrl, object body)
+    {
+        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        return await client.PostAsync(publicWebhookUrl, new StringContent(
+            System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json"));
+    }
+}

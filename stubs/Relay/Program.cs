@@ -1,0 +1,2 @@
+// Stand-in for the LanriMex relay: see RelayServer.cs.
+ValbeTro.Stubs.Relay.RelayServer.Build(args).Run();
