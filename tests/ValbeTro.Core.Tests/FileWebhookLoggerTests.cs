@@ -64,5 +64,12 @@ public class FileWebhookLoggerTests : IDisposable
         Assert.Equal(20, stats.AverageProcessingTimeMs);
         Assert.Equal(1, stats.WebhooksByType["signal"]);
         Assert.Equal(2, stats.ForwardsByDestination["bot"]);
+
+        // Entries still queued when the logger is disposed reach the file.
+        for (var i = 3; i <= 14; i++)
+            await _logger.LogAsync(Entry($"e{i}", "signal", "u1", true, 10));
+        _logger.Dispose();
+        using var reopened = new FileWebhookLogger(_dir.Path);
+        Assert.Equal(14, (await reopened.GetRecentLogsAsync()).Count);
     }
 }

@@ -59,6 +59,16 @@ public partial class App : Application
         });
         _services = services.BuildServiceProvider();
 
+        // "--relay <url>" is kept in the configuration, so later starts and the installed copy use it too.
+        var configuration = _services.GetRequiredService<IConfigurationManager>();
+        var relayArgument = Array.IndexOf(e.Args, "--relay");
+        if (relayArgument >= 0 && relayArgument + 1 < e.Args.Length)
+        {
+            var relay = (await configuration.LoadConfigurationAsync()).Relay;
+            relay.RelayUrl = e.Args[relayArgument + 1];
+            await configuration.UpdateRelayConfigAsync(relay);
+        }
+
         var installer = _services.GetRequiredService<IInstallationService>();
         if (installer.IsRunningFromTemporaryLocation())
         {
@@ -78,7 +88,7 @@ public partial class App : Application
             }
         }
 
-        relayUrl = (await _services.GetRequiredService<IConfigurationManager>().LoadConfigurationAsync()).Relay.RelayUrl;
+        relayUrl = (await configuration.LoadConfigurationAsync()).Relay.RelayUrl;
         var identity = _services.GetRequiredService<IDeviceIdentityService>();
         deviceId = await identity.GetDeviceIdAsync();
         deviceSecret = await identity.GetDeviceSecretAsync();

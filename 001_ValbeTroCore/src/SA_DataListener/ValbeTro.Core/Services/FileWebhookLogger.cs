@@ -103,6 +103,8 @@ public class FileWebhookLogger : IWebhookLogger, IDisposable
         }
 
         // Flush any remaining items on shutdown
+        while (_logQueue.Reader.TryRead(out var remaining))
+            batch.Add(remaining);
         if (batch.Count > 0)
         {
             await FlushBatchAsync(batch);
