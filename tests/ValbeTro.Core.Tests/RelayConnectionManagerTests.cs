@@ -24,7 +24,7 @@ public class RelayConnectionManagerTests : IClassFixture<RelayFixture>, IDisposa
         await manager.ConnectAsync();
         Assert.True(manager.IsConnected);
         await Wait.UntilAsync(() => manager.PublicWebhookUrl != null);
-        Assert.StartsWith($"{_relay.Url}/webhook/", manager.PublicWebhookUrl);
+        Assert.Equal($"{_relay.Url}/webhook/{(await identity.GetOrCreateIdentityAsync()).DeviceId}", manager.PublicWebhookUrl);
         await Wait.UntilAsync(async () => (await identity.GetOrCreateIdentityAsync()).PublicWebhookUrl == manager.PublicWebhookUrl);
 
         var response = await _relay.PostSignalAsync(manager.PublicWebhookUrl!, new { eventId = "relay-evt-1", instrument = "US30-Pepperstone", side = "buy" });

@@ -46,12 +46,14 @@ public class RelayConnectionManager : IRelayConnectionManager, IAsyncDisposable
         }
 
         // Load or create device identity
-        await _identityService.GetOrCreateIdentityAsync();
+        var identity = await _identityService.GetOrCreateIdentityAsync();
 
         // Build SignalR connection with automatic reconnect
         _hubConnection = new HubConnectionBuilder()
-            .WithUrl($"{_relayUrl}/hub", options =>
+            .WithUrl($"{_relayUrl}/hub?deviceId={Uri.EscapeDataString(identity.DeviceId)}", options =>
             {
+                options.Headers["X-Relay-Secret"] = identity.DeviceSecret;
+                options.AccessTokenProvider = () => Task.FromResult(identity.AccessToken);
             })
             .WithAutomaticReconnect(new[]
             {

@@ -96,7 +96,8 @@ public class BotInstallationService : IBotInstallationService
             if (!string.IsNullOrEmpty(targetFolder))
             {
                 // Extract synchronously for immediate launch
-                ExtractCTraderBotAsync(targetFolder).Wait();
+                // on a thread-pool thread, so the copy's continuation never needs the blocked UI thread
+                Task.Run(() => ExtractCTraderBotAsync(targetFolder)).Wait();
             }
         }
 
