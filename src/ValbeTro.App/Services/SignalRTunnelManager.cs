@@ -100,7 +100,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
 
     public SignalRTunnelManager(string relayUrl, string deviceId, IConfigurationManager configManager, IWebhookLogger webhookLogger, Microsoft.Extensions.Logging.ILogger<SignalRTunnelManager> logger, IConnectionLogger connectionLogger)
         : this(relayUrl, deviceId, configManager, webhookLogger, logger, connectionLogger,
-               TimeProvider.System, TimeSpan.FromSeconds(10), null, null, null)
+               TimeProvider.System, TimeSpan.FromSeconds(WATCHDOG_CHECK_INTERVAL_SECONDS), null, null, null)
     {
     }
 
@@ -531,8 +531,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
                 await Task.Delay(_watchdogCheckInterval, _timeProvider, ct);
 
                 // Gather all snapshot values before doing the decision.
-                var nowDto = _timeProvider.GetUtcNow();
-                var now = nowDto.UtcDateTime;
+                var now = _timeProvider.GetUtcNow().UtcDateTime;
                 var lastSignal = _lastSignalProvider() ?? DateTime.MinValue;
 
                 if (ShouldForceReconnect(
@@ -544,8 +543,8 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
                         _desiredRunning,
                         _restartInFlight))
                 {
-                    var sinceMs = (now - lastSignal).TotalSeconds;
-                    _connectionLogger.Log($"WATCHDOG: no Pong for {sinceMs:F0}s while Connected — forcing reconnect");
+                    var sinceSeconds = (now - lastSignal).TotalSeconds;
+                    _connectionLogger.Log($"WATCHDOG: no Pong for {sinceSeconds:F0}s while Connected — forcing reconnect");
                     _lastForcedReconnectUtc = now;
                     await _reconnectAction();
                 }
@@ -614,7 +613,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
             else if (string.IsNullOrWhiteSpace(resolvedInstrument) && webhook.Data is not null)
             {
                 _logger.LogWarning(
-                    "WebhookMessage.Data was {Type} instead of JsonElement; cannot extract instrument",
+                    "WebhookPayload.Data was {Type} instead of JsonElement; cannot extract instrument",
                     webhook.Data.GetType().Name);
             }
 
@@ -637,14 +636,12 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
             {
                 try
                 {
-                    List<Task<ForwardingResult>> completedTasks = new();
                     var remainingTasks = new List<Task<ForwardingResult>>(forwardTasks);
 
                     while (remainingTasks.Count > 0)
                     {
                         var completedTask = await Task.WhenAny(remainingTasks);
                         remainingTasks.Remove(completedTask);
-                        completedTasks.Add(completedTask);
 
                         var result = await completedTask;
                         if (result.Success)
@@ -677,7 +674,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
             await Task.WhenAny(Task.WhenAll(forwardTasks), timeoutTask);
 
             // Get final results
-            await Task.WhenAny(firstSuccessTask, Task.Delay(CLEANUP_BATCH_SIZE));
+            await Task.WhenAny(firstSuccessTask, Task.Delay(100));
             var forwardingResults = await Task.WhenAll(
                 forwardTasks.Select(async (t, i) =>
                 {
@@ -730,7 +727,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
     }
 
     /// <summary>
-    /// E043-D001: Atomically check and register a webhook EventId for deduplication.
+    /// Atomically check and register a webhook EventId for deduplication.
     /// Returns true if the EventId was not already known (caller should process the webhook).
     /// Returns false if the EventId was already known (caller should skip).
     /// Thread-safe via _deduplicationLock.
@@ -757,12 +754,12 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
     }
 
     /// <summary>
-    /// C143-B001: Interface implementation — delegates to the internal overload.
+    /// Interface implementation — delegates to the internal overload.
     /// </summary>
     Task ITunnelManager.PreloadDeduplicationAsync() => PreloadDeduplicationAsync(500);
 
     /// <summary>
-    /// C143-B001: Pre-loads the dedup set from the most recent webhook log entries,
+    /// Pre-loads the dedup set from the most recent webhook log entries,
     /// so HandleIncomingWebhook's dedup check already knows previously-seen EventIds.
     /// Runs once; best-effort: exceptions are swallowed.
     /// </summary>
@@ -776,7 +773,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
 
             // GetRecentLogsAsync returns newest-first (backwards scan); reverse so
             // oldest EventIds enqueue first — FIFO eviction on overflow drops least recent.
-            int singleRestorePath = 0;
+            int preloadedCount = 0;
             for (int i = recentLogs.Count - 1; i >= 0; i--)
             {
                 var entry = recentLogs[i];
@@ -785,10 +782,10 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
                     !string.IsNullOrWhiteSpace(entry.EventId) &&
                     TryRegisterEventId(entry.EventId))
                 {
-                    singleRestorePath++;
+                    preloadedCount++;
                 }
             }
-            _connectionLogger.Log($"DEDUP: preloaded {singleRestorePath} EventIds from webhook log");
+            _connectionLogger.Log($"DEDUP: preloaded {preloadedCount} EventIds from webhook log");
             _dedupPreloaded = true;
         }
         catch (Exception ex)
@@ -798,7 +795,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
         }
     }
 
-    // === C143-B001: Testability surface (internal + InternalsVisibleTo) ===
+    // === Testability surface (internal + InternalsVisibleTo) ===
 
     /// <summary>Test-only: checks whether an EventId is currently in the dedup set.</summary>
     internal bool IsKnownEventId(string eventId)
@@ -1036,12 +1033,12 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
             
             // Check whether the pong time updated (gives 2 seconds margin)
             var pongTicks = Volatile.Read(ref _lastPongReceivedTicks);
-            DateTime? pongTime = pongTicks != 0 ? new DateTime(pongTicks, DateTimeKind.Utc) : (DateTime?)null;
+            DateTime? pongTime = pongTicks != 0 ? new DateTime(pongTicks, DateTimeKind.Utc) : null;
             if (pongTime == null || pongTime < pingTime)
             {
                 _consecutiveHeartbeatFailures++;
 
-                // C121-B003: emit service log on silently missed Pong.
+                // Emit service log on silently missed Pong.
                 _connectionLogger.LogPongMissed(_consecutiveHeartbeatFailures);
                 _logger.LogWarning("No Pong received for heartbeat. Consecutive failures: {Count}",
                     _consecutiveHeartbeatFailures);
