@@ -18,8 +18,8 @@ namespace ValbeTro.App.Services
             var currentPath = GetCurrentExecutablePath();
             if (string.IsNullOrEmpty(currentPath))
                 return true;
-            var installedAppPath = Path.Combine(Path.GetDirectoryName(currentPath) ?? "", "LanriMex Automated Trader Lite - cTrader.algo");
-            return !File.Exists(installedAppPath);
+            var installedBotPath = Path.Combine(Path.GetDirectoryName(currentPath) ?? "", "LanriMex Automated Trader Lite - cTrader.algo");
+            return !File.Exists(installedBotPath);
         }
 
         public string GetRecommendedInstallPath()

@@ -7,7 +7,7 @@ namespace ValbeTro.Core.Services;
 
 /// <summary>
 /// Plaintext-JSON store for the non-secret <see cref="AppSettings"/>, at
-/// <c>%APPDATA%\SkyAnalystListener\app-settings.json</c>. Unlike
+/// <c>%APPDATA%\ValbeTro\app-settings.json</c>. Unlike
 /// <see cref="ConfigurationManager"/>'s <c>config.json</c>, no DPAPI wrapper — nothing in here is
 /// sensitive, and keeping it readable makes support/troubleshooting straightforward. A missing or
 /// malformed file degrades to "no app settings" rather than failing.

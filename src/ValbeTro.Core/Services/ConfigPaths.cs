@@ -2,7 +2,7 @@ namespace ValbeTro.Core.Services;
 
 /// <summary>
 /// Central resolver for every persisted-config and identity file the app writes, all under one
-/// configurable base directory (defaults to <c>%APPDATA%\SkyAnalystListener\</c>). Centralizing this
+/// configurable base directory (defaults to <c>%APPDATA%\ValbeTro\</c>). Centralizing this
 /// keeps the many stores from each hand-rolling an <c>Environment.SpecialFolder.ApplicationData</c> +
 /// <c>"ValbeTro"</c> + filename triple.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed class ConfigPaths
         LegacyConfigFile = Path.Combine(Folder, "config.json");
     }
 
-    /// <summary>Base directory (<c>%APPDATA%\SkyAnalystListener</c>) for every config/identity file below.</summary>
+    /// <summary>Base directory (<c>%APPDATA%\ValbeTro</c>) for every config/identity file below.</summary>
     public string Folder { get; }
 
     /// <summary>Per-destination routing table (<c>destinations.json</c>).</summary>

@@ -8,7 +8,7 @@ namespace ValbeTro.Core.Services;
 
 /// <summary>
 /// Manages application configuration with DPAPI encryption for sensitive data
-/// Stores configuration in %APPDATA%\SkyAnalystListener\config.json, DPAPI-encrypted as a whole
+/// Stores configuration in %APPDATA%\ValbeTro\config.json, DPAPI-encrypted as a whole
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public class ConfigurationManager : IConfigurationManager
@@ -19,7 +19,7 @@ public class ConfigurationManager : IConfigurationManager
     /// <summary>
     /// Initializes a new ConfigurationManager with default or custom configuration path
     /// </summary>
-    /// <param name="configFilePath">Optional custom configuration file path. If null, uses default %APPDATA%\SkyAnalystListener\config.json</param>
+    /// <param name="configFilePath">Optional custom configuration file path. If null, uses default %APPDATA%\ValbeTro\config.json</param>
     public ConfigurationManager(string? configFilePath = null)
     {
         _configFilePath = configFilePath ?? System.IO.Path.Combine(

@@ -52,16 +52,16 @@ public class DeviceIdentityService : Interfaces.IDeviceIdentityService
 
         if (File.Exists(_identityFilePath))
         {
-            var (loadedIdentity, usedLocalMachine) = await TryLoadIdentityAsync().ConfigureAwait(false);
+            var (loadedIdentity, usedCurrentUser) = await TryLoadIdentityAsync().ConfigureAwait(false);
             if (loadedIdentity is not null)
             {
                 _cachedIdentity = loadedIdentity;
-                LastLoadStatus = usedLocalMachine
+                LastLoadStatus = usedCurrentUser
                     ? DeviceIdentityLoadStatus.Migrated
                     : DeviceIdentityLoadStatus.Ok;
 
                 // Loaded via the fallback scope: re-save with the primary scope (best-effort).
-                if (usedLocalMachine)
+                if (usedCurrentUser)
                 {
                     try { await SaveIdentityAsync(_cachedIdentity).ConfigureAwait(false); }
                     catch (Exception) { /* next save will pick up; non-fatal */ }
@@ -89,7 +89,7 @@ public class DeviceIdentityService : Interfaces.IDeviceIdentityService
     /// Attempts to unprotect and deserialise the on-disk identity blob, reporting
     /// whether the fallback (CurrentUser) scope was needed.
     /// </summary>
-    private async Task<(DeviceIdentity? identity, bool usedLocalMachine)> TryLoadIdentityAsync()
+    private async Task<(DeviceIdentity? identity, bool usedCurrentUser)> TryLoadIdentityAsync()
     {
         byte[] bytes;
         try
@@ -100,23 +100,23 @@ public class DeviceIdentityService : Interfaces.IDeviceIdentityService
         catch (Exception)
         {
             // File read or Base64 decode error — falls through to the "no identity" path.
-            return (null, usedLocalMachine: false);
+            return (null, usedCurrentUser: false);
         }
 
         // 1st attempt: LocalMachine scope — the scope SaveIdentityAsync writes with.
         if (TryUnprotect(bytes, DataProtectionScope.LocalMachine, out var decrypted))
         {
-            return (Deserialize(decrypted), usedLocalMachine: false);
+            return (Deserialize(decrypted), usedCurrentUser: false);
         }
 
         // 2nd attempt: CurrentUser scope — fallback for files written under that scope.
         if (TryUnprotect(bytes, DataProtectionScope.CurrentUser, out decrypted))
         {
-            return (Deserialize(decrypted), usedLocalMachine: true);
+            return (Deserialize(decrypted), usedCurrentUser: true);
         }
 
         // Both failed.
-        return (null, usedLocalMachine: false);
+        return (null, usedCurrentUser: false);
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ public class WebhookProcessor : IWebhookProcessor
     {
         _webhookSecret = webhookSecret;
         _signatureVerifier = new SignatureVerifier();
-        _replayProtection = new ReplayProtectionService(default(TimeSpan?));
+        _replayProtection = new ReplayProtectionService();
         _logger = logger;
         _router = router;
         _historyService = historyService;

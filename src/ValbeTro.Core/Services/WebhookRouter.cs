@@ -104,11 +104,11 @@ namespace ValbeTro.Core.Services
         /// matches the webhook's <c>Instrument</c>. Comparison is case-insensitive
         /// after trim on both sides. Any null, empty, or whitespace input on either
         /// side returns <c>false</c> — this is intentional: a destination with no
-        /// routing key must never receive any signal (per CR-B1).
+        /// routing key must never receive any signal.
         /// </summary>
         /// <param name="destinationRoutingKey">The destination's configured routing key.</param>
         /// <param name="webhookInstrument">The webhook's instrument/symbol.</param>
-        /// <returns><c>true</c> if the keys match per CR-B1 rules; otherwise <c>false</c>.</returns>
+        /// <returns><c>true</c> if the keys match; otherwise <c>false</c>.</returns>
         private bool MatchesInstrument(string? destinationRoutingKey, string? webhookInstrument)
         {
             if (string.IsNullOrWhiteSpace(destinationRoutingKey))
