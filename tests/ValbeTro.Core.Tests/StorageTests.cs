@@ -175,6 +175,19 @@ public class DeviceIdentityServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task UnreadableFileIsKeptAndItsErrorRaised()
+    {
+        var created = await new DeviceIdentityService(IdentityFile).GetOrCreateIdentityAsync();
+        var service = new DeviceIdentityService(IdentityFile);
+
+        using (new FileStream(IdentityFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() => service.GetOrCreateIdentityAsync());
+
+        Assert.Equal(created.DeviceId, await service.GetDeviceIdAsync());
+        Assert.Equal(DeviceIdentityLoadStatus.Ok, service.LastLoadStatus);
+    }
+
+    [Fact]
     public async Task UpdatesPersistAndTokenExpiryIsChecked()
     {
         var service = new DeviceIdentityService(IdentityFile);
@@ -221,6 +234,7 @@ public class SecretsStoreTests : IDisposable
         Assert.True(loaded.IsSuccess);
         Assert.Equal("hmac-secret", loaded.Value!.WebhookSecret);
         Assert.True(_store.Exists());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _store.LoadAsync(new CancellationToken(true)));
         _store.Delete();
         Assert.False(_store.Exists());
     }
@@ -260,6 +274,7 @@ public class JsonStoresTests : IDisposable
         Assert.Equal(WindowBehavior.MinimizeToTray, loaded!.WindowBehavior);
         Assert.Equal(5, loaded.MaxRequestsPerMinute);
         Assert.False(File.Exists(_paths.AppSettingsFile + ".tmp"));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.LoadAsync(new CancellationToken(true)));
 
         File.WriteAllText(_paths.AppSettingsFile, "");
         Assert.Null(await store.LoadAsync());
@@ -281,6 +296,7 @@ public class JsonStoresTests : IDisposable
         Assert.True(await store.ExistsAsync());
         Assert.Equal("US30-Pepperstone", Assert.Single(loaded.Destinations).RoutingKey);
         Assert.False(loaded.FileFormatError);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.LoadAsync(new CancellationToken(true)));
     }
 
     [Theory]

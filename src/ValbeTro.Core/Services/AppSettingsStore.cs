@@ -36,7 +36,7 @@ public sealed class AppSettingsStore : IAppSettingsStore
         {
             json = await File.ReadAllTextAsync(_paths.AppSettingsFile, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogWarning(ex, "Failed to read app-settings file {Path}", _paths.AppSettingsFile);
             return null;

@@ -47,7 +47,7 @@ public sealed class DestinationsStore : IDestinationsStore
         {
             json = await File.ReadAllTextAsync(_paths.DestinationsFile, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogWarning(ex, "Failed to read destinations file {Path}", _paths.DestinationsFile);
             return new DestinationsLoadResult { FileFormatError = true };

@@ -97,9 +97,9 @@ public class DeviceIdentityService : Interfaces.IDeviceIdentityService
             var encrypted = await File.ReadAllTextAsync(_identityFilePath).ConfigureAwait(false);
             bytes = Convert.FromBase64String(encrypted);
         }
-        catch (Exception)
+        catch (FormatException)
         {
-            // File read or Base64 decode error — falls through to the "no identity" path.
+            // Base64 decode error — falls through to the "no identity" path; a read error is raised.
             return (null, usedCurrentUser: false);
         }
 

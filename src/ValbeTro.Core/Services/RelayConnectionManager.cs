@@ -48,6 +48,12 @@ public class RelayConnectionManager : IRelayConnectionManager, IAsyncDisposable
         // Load or create device identity
         var identity = await _identityService.GetOrCreateIdentityAsync();
 
+        // A connection left from a closed or failed start is let go before it is replaced.
+        if (_hubConnection != null)
+        {
+            await _hubConnection.DisposeAsync();
+        }
+
         // Build SignalR connection with automatic reconnect
         _hubConnection = new HubConnectionBuilder()
             .WithUrl($"{_relayUrl}/hub?deviceId={Uri.EscapeDataString(identity.DeviceId)}", options =>

@@ -6,7 +6,7 @@ namespace ValbeTro.Core.Services;
 /// Tracks processed event IDs to prevent replay attacks
 /// Events are tracked for 24 hours and then cleaned up
 /// </summary>
-public class ReplayProtectionService
+public class ReplayProtectionService : IDisposable
 {
     private readonly ConcurrentDictionary<string, DateTime> _processedEvents = new();
     private readonly TimeSpan _eventTtl;

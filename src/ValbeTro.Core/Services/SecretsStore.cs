@@ -42,7 +42,7 @@ public sealed class SecretsStore : ISecretsStore
         {
             base64Bytes = await File.ReadAllBytesAsync(_paths.SecretsFile, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogWarning(ex, "Failed to read secrets file {Path}", _paths.SecretsFile);
             return new SecretsLoadResult { FailureReason = SecretsFailureReason.Corrupt };
