@@ -81,7 +81,7 @@ public class DestinationsViewModelTests : IDisposable
         Assert.Equal("Port must be a number between 1 and 65535", await SaveAsync());
         _viewModel.EditPort = "8050";
         Assert.Equal("Port 8050 is already in use by another destination", await SaveAsync());
-        _viewModel.EditPort = "9400";
+        _viewModel.EditPort = "80";
         _viewModel.EditInstrumentFilter = "";
         Assert.Equal("Please pick an instrument before enabling this destination", await SaveAsync());
 
@@ -151,6 +151,18 @@ public class Mt5InstallTests : IDisposable
             Assert.Equal((byte)'M', dll[0]);
         }
         Assert.False(Directory.Exists(Path.Combine(uninitialized, "MQL5", "Libraries")));
+    }
+
+    [Fact]
+    public async Task CTraderBotIsExtractedAndAFailureRaised()
+    {
+        var folder = _appData.Dir.File("app");
+        Assert.True(await _service.ExtractCTraderBotAsync(folder));
+        Assert.True(File.Exists(Path.Combine(folder, "LanriMex Automated Trader Lite - cTrader.algo")));
+
+        var notAFolder = _appData.Dir.File("file");
+        File.WriteAllText(notAFolder, "");
+        await Assert.ThrowsAnyAsync<IOException>(() => _service.ExtractCTraderBotAsync(notAFolder));
     }
 
     [Fact]
@@ -313,5 +325,44 @@ public class DashboardViewModelTests : IClassFixture<RelayFixture>, IDisposable
         Assert.True(viewModel.IsCloudConnected);
         Assert.NotNull(viewModel.LastHeartbeat);
         Assert.False(viewModel.IsTestingConnection);
+
+        using var refused = new HeartbeatService(tunnel.DeviceId, "", $"{_relay.Url}/api/heartbeat", NullLogger<HeartbeatService>.Instance);
+        var unauthorised = Dashboard(tunnel, refused);
+        await unauthorised.TestConnectionCommand.ExecuteAsync(null);
+        Assert.StartsWith("✗ Heartbeat failed: HTTP Unauthorized", unauthorised.CloudConnectionStatus);
+        Assert.False(unauthorised.IsCloudConnected);
+    }
+}
+
+public class InstallationServiceTests
+{
+    [Fact]
+    public async Task InstallFailsWhenTheBotCannotBeWritten()
+    {
+        using var dir = new TempDir();
+        Directory.CreateDirectory(dir.File("LanriMex Automated Trader Lite - cTrader.algo"));
+
+        var result = await new InstallationService().InstallAsync(dir.Path, createDesktopShortcut: false);
+
+        Assert.False(result.Success);
+        Assert.StartsWith("Failed to extract the cTrader bot:", result.ErrorMessage);
+    }
+}
+
+public class ConnectionLoggerTests
+{
+    [Fact]
+    public void LogIsRotatedOncePastItsCap()
+    {
+        using var dir = new TempDir();
+        var logger = new ConnectionLogger(dir.Path);
+        var log = dir.File("connection.log");
+        File.AppendAllText(log, new string('x', 10 * 1024 * 1024 + 1));
+
+        logger.Log("after the cap");
+
+        Assert.Single(Directory.GetFiles(dir.Path, "connection.log.*.bak"));
+        Assert.EndsWith("after the cap" + Environment.NewLine, File.ReadAllText(log));
+        Assert.True(new FileInfo(log).Length < 100);
     }
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using ValbeTro.App.Models;
 using ValbeTro.App.Services;
@@ -133,6 +134,64 @@ public class SignalRTunnelManagerTests : IClassFixture<RelayFixture>, IDisposabl
         Assert.Contains("acknowledged", _relay.State.Events["tv-data"]);
     }
 
+    [Fact]
+    public async Task StopDuringAReconnectLeavesTheTunnelStopped()
+    {
+        using var tunnel = new Tunnel(_relay.Url, _dir);
+        await tunnel.StartAsync();
+
+        var reconnect = tunnel.Manager.ReconnectAsync();
+        tunnel.Manager.Stop();
+        await reconnect;
+
+        await Wait.UntilAsync(() => tunnel.Manager.GetStatus() == TunnelStatus.Disconnected);
+    }
+
+    private SignalRTunnelManager Manager(string relayUrl, TimeProvider clock, Func<Task>? reconnectAction = null) =>
+        new(relayUrl, Guid.NewGuid().ToString(), new ConfigurationManager(_dir.File("config.json")), new FileWebhookLogger(_dir.File("logs")),
+            NullLogger<SignalRTunnelManager>.Instance, new ConnectionLogger(_dir.File("logs")), clock, TimeSpan.FromMilliseconds(50), null, null, reconnectAction);
+
+    [Fact]
+    public async Task WatchdogLeavesTheFirstConnectAttemptAlone()
+    {
+        // A relay that takes the connection and never answers keeps the first start Connecting.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var reconnects = 0;
+        using var manager = Manager($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}", TimeProvider.System,
+            () => { Interlocked.Increment(ref reconnects); return Task.CompletedTask; });
+
+        manager.Start();
+        await Task.Delay(1000);
+
+        Assert.Equal(TunnelStatus.Connecting, manager.GetStatus());
+        Assert.Equal(0, reconnects);
+        silent.Stop();
+    }
+
+    private sealed class ShiftedClock : TimeProvider
+    {
+        public TimeSpan Offset { get; set; }
+        public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Offset;
+    }
+
+    [Fact]
+    public async Task HealthDegradesWhileTheRelayStaysAway()
+    {
+        var relay = new RelayFixture();
+        await relay.InitializeAsync();
+        var clock = new ShiftedClock();
+        using var manager = Manager(relay.Url, clock);
+        manager.Start();
+        await Wait.UntilAsync(() => manager.GetStatus() == TunnelStatus.Connected);
+
+        await relay.DisposeAsync();
+        await Wait.UntilAsync(() => manager.GetStatus() == TunnelStatus.Reconnecting);
+        Assert.Equal(ConnectionHealthState.Recovering, manager.GetHealthState());
+
+        clock.Offset = TimeSpan.FromMinutes(3);
+        await Wait.UntilAsync(() => manager.GetHealthState() == ConnectionHealthState.Degraded);
+    }
 }
 
 public class HeartbeatServiceTests : IClassFixture<RelayFixture>
@@ -197,5 +256,19 @@ public class PairingTests : IClassFixture<RelayFixture>, IDisposable
         Assert.Equal(attempts + 1, _relay.State.PairingAttempts);
         Assert.False(await _activation.IsActivatedAsync());
         Assert.Equal("❌ Not Paired", viewModel.PairingStatus);
+    }
+
+    [Fact]
+    public async Task WindowBehaviorThatCannotBeSavedIsReported()
+    {
+        var configFile = _appData.Dir.File("config.json");
+        Directory.CreateDirectory(configFile);
+        using var heartbeat = new HeartbeatService("device-1", "s", $"{_relay.Url}/api/heartbeat", NullLogger<HeartbeatService>.Instance);
+        var viewModel = new SettingsViewModel(_activation, new ConfigurationManager(configFile), heartbeat, _relay.Url, "device-1");
+
+        viewModel.IsMinimizeToTray = true;
+
+        await Wait.UntilAsync(() => viewModel.HasRePairError);
+        Assert.StartsWith("Failed to save window behavior:", viewModel.RePairMessage);
     }
 }

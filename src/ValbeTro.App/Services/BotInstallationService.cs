@@ -77,7 +77,9 @@ public class BotInstallationService : IBotInstallationService
         }
         catch (Exception)
         {
-            return false;
+            // Leave no truncated bot behind; the caller shows the error.
+            try { File.Delete(Path.Combine(targetFolder, CTraderBotFileName)); } catch { }
+            throw;
         }
     }
 
@@ -97,7 +99,7 @@ public class BotInstallationService : IBotInstallationService
             {
                 // Extract synchronously for immediate launch
                 // on a thread-pool thread, so the copy's continuation never needs the blocked UI thread
-                Task.Run(() => ExtractCTraderBotAsync(targetFolder)).Wait();
+                Task.Run(() => ExtractCTraderBotAsync(targetFolder)).GetAwaiter().GetResult();
             }
         }
 

@@ -29,6 +29,7 @@ public class ConnectionLogger : IConnectionLogger
 
         lock (_lock)
         {
+            RotateLogIfNeeded();
             try
             {
                 File.AppendAllText(_logFilePath, logLine + Environment.NewLine);

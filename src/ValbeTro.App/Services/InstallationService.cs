@@ -95,9 +95,14 @@ namespace ValbeTro.App.Services
                 {
                     await ExtractCTraderBotAsync(targetPath);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Don't fail installation if bot extraction fails
+                    // The installed copy finds its folder by this file, so the installation fails without it
+                    return new InstallationResult
+                    {
+                        Success = false,
+                        ErrorMessage = $"Failed to extract the cTrader bot: {ex.Message}"
+                    };
                 }
 
                 // Extract MT5 files to installation folder

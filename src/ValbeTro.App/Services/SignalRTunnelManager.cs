@@ -148,12 +148,19 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
     public void Start()
     {
         _desiredRunning = true;
-        _ = Task.Run(async () => await StartCoreAsync());
+        // Under the restart gate, so the watchdog leaves the first connect attempt alone.
+        _ = Task.Run(async () => await TryRunExclusiveAsync(StartCoreAsync));
     }
 
     public void Stop()
     {
-        _ = Task.Run(async () => await StopAsync());
+        // Waits for a reconnect or retry inside StartCoreAsync, so none starts a connection after Stop.
+        _ = Task.Run(async () =>
+        {
+            await _restartGate.WaitAsync();
+            try { await StopAsync(); }
+            finally { _restartGate.Release(); }
+        });
     }
 
     private async Task StartCoreAsync(CancellationToken ct = default)
@@ -285,6 +292,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
             await conn.StartAsync(ct);
             Volatile.Write(ref _lastConnectedAtUtcTicks, _timeProvider.GetUtcNow().UtcDateTime.Ticks);
             _deadEndRetryAttempts = 0;
+            _reconnectAttempts = 0;
             StartSignalRHeartbeat();
         }
         catch (Exception ex)
@@ -529,6 +537,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
             try
             {
                 await Task.Delay(_watchdogCheckInterval, _timeProvider, ct);
+                UpdateHealthState();
 
                 // Gather all snapshot values before doing the decision.
                 var now = _timeProvider.GetUtcNow().UtcDateTime;
@@ -880,8 +889,9 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
 
             await _webhookLogger.LogAsync(unifiedLogEntry);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _connectionLogger.Log($"WEBHOOK: failed to log {webhook.EventId} - {ex.Message}");
         }
     }
 
@@ -920,7 +930,7 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
     /// Recomputes <see cref="_healthState"/> from the current <see cref="_status"/> and
     /// <see cref="_disconnectedSince"/>, firing <see cref="HealthStateChanged"/> when the
     /// health level actually changes.  Called from <see cref="UpdateStatus"/> on every
-    /// status transition.
+    /// status transition, and on each watchdog tick so a long silence is graded too.
     /// </summary>
     private void UpdateHealthState()
     {
@@ -935,9 +945,9 @@ public class SignalRTunnelManager : ITunnelManager, IDisposable
         else
         {
             // Anchor the silence clock on the first non-Connected status update.
-            _disconnectedSince ??= DateTime.UtcNow;
+            _disconnectedSince ??= _timeProvider.GetUtcNow().UtcDateTime;
 
-            var silence = DateTime.UtcNow - _disconnectedSince.Value;
+            var silence = _timeProvider.GetUtcNow().UtcDateTime - _disconnectedSince.Value;
             if (silence.TotalMinutes < 2)
                 newHealth = ConnectionHealthState.Recovering;
             else if (silence.TotalMinutes < 10)

@@ -451,6 +451,11 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
                     LastHeartbeat = DateTime.UtcNow;
                     CloudConnectionStatus = "✓ All systems operational";
                 }
+                else
+                {
+                    CloudConnectionStatus = $"✗ Heartbeat failed: {hbResult.ErrorMessage}";
+                    IsCloudConnected = false;
+                }
             }
         }
         catch (Exception ex)

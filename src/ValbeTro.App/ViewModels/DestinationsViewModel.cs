@@ -163,7 +163,7 @@ public partial class DestinationsViewModel : ObservableObject
         // Check for duplicate port (unless editing the same destination)
         // Load fresh from disk — the VM cache may be stale after restart
         var freshConfig = await _configurationManager.LoadConfigurationAsync();
-        var existing = freshConfig.Destinations.Any(d => d.Id != _editingId && d.Url.Contains($"localhost:{port}"));
+        var existing = freshConfig.Destinations.Any(d => d.Id != _editingId && d.Url.Contains($"localhost:{port}/"));
         if (existing)
         {
             ValidationError = $"Port {port} is already in use by another destination";
@@ -298,14 +298,13 @@ public partial class DestinationsViewModel : ObservableObject
         try
         {
             // 1. Clear saved configuration and deactivate
-            try { _configurationManager.DeleteConfiguration(); } catch { }
+            _configurationManager.DeleteConfiguration();
             if (_activationService != null)
             {
                 try { await _activationService.DeactivateAsync(); } catch { }
             }
 
             // 2. Delete device-identity.json so the device is paired again on next start
-            try
             {
                 var identityPath = System.IO.Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -313,7 +312,6 @@ public partial class DestinationsViewModel : ObservableObject
                 if (System.IO.File.Exists(identityPath))
                     System.IO.File.Delete(identityPath);
             }
-            catch { }
 
             System.Windows.MessageBox.Show(
                 "Reset complete. The app will now close. Please reopen it to re-activate.",

@@ -132,7 +132,10 @@ public partial class SettingsViewModel : ObservableObject
             config.WindowBehavior = behavior;
             await _configManager.SaveConfigurationAsync(config);
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            ShowRePairError($"Failed to save window behavior: {ex.Message}");
+        }
     }
 
     /// <summary>
